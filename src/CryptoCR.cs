@@ -80,7 +80,7 @@ namespace CRgenerator
 
         public static string CreateRequest(string CN, string Pin, string ContainerName)
         {
-            IX509CertificateRequestPkcs10 request = (IX509CertificateRequestPkcs10)Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509CertificateRequestPkcs10"));
+            IX509CertificateRequestPkcs10 request = new CX509CertificateRequestPkcs10Class();
             try
             {
                 CX509EnrollmentClass enrollment = new CX509EnrollmentClass();
