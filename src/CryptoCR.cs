@@ -72,7 +72,7 @@ namespace CRgenerator
             // produced with some subject.
             if (string.IsNullOrEmpty(subject))
             {
-                subject = ("CN=" + "Test");
+                subject = "CN=Test";
             }
             dn.Encode(subject, X500NameFlags.XCN_CERT_NAME_STR_NONE);
             return dn;
