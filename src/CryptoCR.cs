@@ -21,21 +21,21 @@ namespace CRgenerator
 
         private static CX509PrivateKey CreatePrivateKey(CCspInformations csps, string Pin, string ContainerName)
         {
-            CX509PrivateKeyClass cert = new CX509PrivateKeyClass();
-            cert.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
-            cert.KeyUsage = X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES;
-            cert.ProviderType = X509ProviderType.XCN_PROV_RSA_FULL;
-            cert.ProviderName = "Athena ASECard Crypto CSP";
-            cert.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_NONE;
-            cert.MachineContext = false;
-            cert.Length = 2048;
-            cert.Pin = Pin;
-            cert.CspInformations = csps;
-            cert.ContainerName = ContainerName;
+            CX509PrivateKeyClass privateKey = new CX509PrivateKeyClass();
+            privateKey.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
+            privateKey.KeyUsage = X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES;
+            privateKey.ProviderType = X509ProviderType.XCN_PROV_RSA_FULL;
+            privateKey.ProviderName = "Athena ASECard Crypto CSP";
+            privateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_NONE;
+            privateKey.MachineContext = false;
+            privateKey.Length = 2048;
+            privateKey.Pin = Pin;
+            privateKey.CspInformations = csps;
+            privateKey.ContainerName = ContainerName;
             // Create generates the key in the card container, so the PIN and container must be set
             // before it; the ExportPolicy above permits no export of the private key.
-            cert.Create();
-            return cert;
+            privateKey.Create();
+            return privateKey;
         }
 
         private static CX509ExtensionKeyUsage CreateExtensionKeyUsage()
