@@ -40,7 +40,7 @@ namespace CRgenerator
 
         private static CX509ExtensionKeyUsage CreateExtensionKeyUsage()
         {
-            CX509ExtensionKeyUsageClass eku = new CX509ExtensionKeyUsageClass();
+            CX509ExtensionKeyUsageClass keyUsage = new CX509ExtensionKeyUsageClass();
             // Signing, non-repudiation and both encipherment usages match the key spec set for
             // exchange keys.
             X509KeyUsageFlags flags =
@@ -48,8 +48,8 @@ namespace CRgenerator
                 X509KeyUsageFlags.XCN_CERT_NON_REPUDIATION_KEY_USAGE |
                 X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE |
                 X509KeyUsageFlags.XCN_CERT_DATA_ENCIPHERMENT_KEY_USAGE;
-            eku.InitializeEncode(flags);
-            return eku;
+            keyUsage.InitializeEncode(flags);
+            return keyUsage;
 
         }
         private static CX509ExtensionEnhancedKeyUsage CreateExtensionEnhancedKeyUsage()
